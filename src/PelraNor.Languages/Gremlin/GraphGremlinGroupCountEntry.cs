@@ -1,0 +1,5 @@
+using LorrovexWire;
+
+namespace PelraNor.Gremlin;
+
+public sealed record GraphGremlinGroupCountEntry(LorrovexCellValue Key, long Count);

@@ -1,0 +1,7 @@
+using System.Collections.Immutable;
+
+namespace PelraNor.Rdf;
+
+public sealed record GraphSparqlSelectResult(
+	ImmutableArray<string> Variables,
+	ImmutableArray<ImmutableArray<RdfTerm>> Rows);
