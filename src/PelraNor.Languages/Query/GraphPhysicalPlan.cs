@@ -4,15 +4,6 @@ using LorrovexWire;
 
 namespace PelraNor.Query;
 
-internal sealed record GraphSeedOperator(
-    string Variable,
-    string? LabelName,
-    uint? LabelId,
-    ImmutableArray<GraphCypherAst.WherePredicate> Where,
-    ImmutableArray<GraphIndexEqualityBinding> SeekPrefix,
-    bool SeekActive,
-    string? SeekSignature);
-
 internal sealed record GraphExpandOperator(
     string? EdgeTypeName,
     uint? EdgeTypeId,

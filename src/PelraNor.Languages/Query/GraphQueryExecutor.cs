@@ -1013,17 +1013,17 @@ internal static class GraphQueryExecutor
 
                     candidates.Add(vertexId);
                 });
+            }
 
-                if (!seed.Where.IsDefaultOrEmpty && seed.Where.Length > 0 && seed.LabelName is not null)
+            if (!seed.Where.IsDefaultOrEmpty && seed.Where.Length > 0 && seed.LabelName is not null)
+            {
+                var filtered = TryFilterByWhere(candidates, seed.LabelName, seed.Where, engine, schema);
+                if (!filtered.IsSuccess(out var narrowed, out var filterError))
                 {
-                    var filtered = TryFilterByWhere(candidates, seed.LabelName, seed.Where, engine, schema);
-                    if (!filtered.IsSuccess(out var narrowed, out var filterError))
-                    {
-                        return Result.Error<List<QueryRow>>(filterError);
-                    }
-
-                    candidates = narrowed;
+                    return Result.Error<List<QueryRow>>(filterError);
                 }
+
+                candidates = narrowed;
             }
 
             var rows = new List<QueryRow>(candidates.Count);

@@ -1,12 +1,13 @@
 using Robotico.Result;
 using Robotico.Result.Errors;
-using PelraNor.Rdf.GraphSparqlAst;
 using System;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Text;
 
 namespace PelraNor.Rdf;
+
+using static PelraNor.Rdf.GraphSparqlAst;
 
 /// <summary>Recursive-descent SPARQL 1.1 grammar parser (SELECT/ASK/CONSTRUCT).</summary>
 internal static class GraphSparqlParser
@@ -110,10 +111,10 @@ internal static class GraphSparqlParser
         }
 
         return Result.Success(new DatasetSpec(
-            DefaultGraphExplicit: true,
-            DefaultGraphs: defaultGraphs.ToImmutable(),
-            NamedGraphExplicit: true,
-            NamedGraphs: namedGraphs.ToImmutable()));
+            RestrictDefault: true,
+            DefaultGraphIris: defaultGraphs.ToImmutable(),
+            RestrictNamed: true,
+            NamedGraphIris: namedGraphs.ToImmutable()));
     }
 
     private static Result<SelectItem> TryParseSelectItem(Lexer lex)
@@ -900,7 +901,7 @@ internal static class GraphSparqlParser
         if (lex.PeekEquals("@"))
         {
             lex.Consume();
-            if (!lex.TryReadIdent(out language, out var e2))
+            if (!lex.TryReadLanguageTag(out language, out var e2))
                 return Result.Error<Term>(e2!);
         }
         else if (lex.PeekEquals("^"))
@@ -1041,6 +1042,16 @@ internal static class GraphSparqlParser
             }
             ident = ConsumeIdentValue();
             return true;
+        }
+
+        internal bool TryReadLanguageTag(out string? tag, out IError? error)
+        {
+            var start = _i;
+            while (_i < _text.Length && (char.IsAsciiLetterOrDigit(_text[_i]) || _text[_i] == '-')) _i++;
+            tag = _text[start.._i];
+            error = _i == start ? GraphErrors.Sparql("Expected language tag.") : null;
+            SkipWs();
+            return error is null;
         }
 
         internal bool TryReadIri(out string? iri, out IError? error)

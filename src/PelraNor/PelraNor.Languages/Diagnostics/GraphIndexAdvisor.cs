@@ -67,7 +67,7 @@ internal static class GraphIndexAdvisor
 
         // Resolve field ordinals for the WHERE-filtered properties
         Result<ImmutableArray<ushort>> ordinalsResult = TryResolvePropertyOrdinals(
-            query.Where.Select(w => w.Property),
+            query.Where.Where(w => w.Op == CypherAst.CompareOp.Eq).Select(w => w.Property).Distinct(),
             labelSchema,
             "MGR_CYPHER");
         if (!ordinalsResult.IsSuccess(out ImmutableArray<ushort> fieldOrdinals, out IError? ordinalError))

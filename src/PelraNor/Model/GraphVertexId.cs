@@ -1,0 +1,6 @@
+namespace PelraNor.Model;
+
+/// <summary>
+/// Identifies one vertex of a live graph.
+/// </summary>
+public readonly record struct GraphVertexId(ulong Value);
