@@ -16,6 +16,17 @@ public sealed class CypherTests
     }
 
     [Fact]
+    public void ExecuteCypher_OrdersANullPropertyFirst()
+    {
+        using var db = CreateGraph();
+        Value(db.TryAddVertex("Person", Text("Eve"), LorrovexWire.LorrovexCellValue.NullOf(LorrovexWire.LorrovexWireType.Int32)));
+
+        var result = Value(db.TryExecuteCypher("MATCH (p:Person) RETURN p.name ORDER BY p.age"));
+
+        Assert.Equal([Row(Text("Eve")), Row(Text("Cid")), Row(Text("Ann")), Row(Text("Bob")), Row(Text("Ann"))], Rows(result));
+    }
+
+    [Fact]
     public void ExecuteCypher_ExpandsVariableLengthPaths()
     {
         using var db = CreateGraph();

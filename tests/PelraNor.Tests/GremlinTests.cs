@@ -32,6 +32,17 @@ public sealed class GremlinTests
     }
 
     [Fact]
+    public void ExecuteGremlin_OrdersANullPropertyFirst()
+    {
+        using var db = CreateGraph();
+        Value(db.TryAddVertex("Person", Text("Ann"), LorrovexWire.LorrovexCellValue.NullOf(LorrovexWire.LorrovexWireType.Int32)));
+
+        var ordered = Value(db.TryExecuteGremlin("g.V().hasLabel('Person').has('name','Ann').order().by('age')"));
+
+        Assert.Equal([6UL, 1UL, 4UL], ordered.Vertices.Select(v => v.Value));
+    }
+
+    [Fact]
     public void ExplainGremlin_SeeksAnIndexedPropertyAndWarnsOnAScan()
     {
         using var db = CreateGraph();

@@ -263,8 +263,9 @@ internal static class GraphGremlinExecutor
 				return 0;
 			}
 
-			Result<int> compareResult =
-				LorrovexCellSort.TryCompareNonNullKey(left.Value.WireType, left.Value, right.Value);
+			Result<int> compareResult = left.Value.IsNull || right.Value.IsNull
+				? Result.Success(left.Value.IsNull == right.Value.IsNull ? 0 : left.Value.IsNull ? -1 : 1)
+				: LorrovexCellSort.TryCompareNonNullKey(left.Value.WireType, left.Value, right.Value);
 			if (!compareResult.IsSuccess(out int comparison, out IError? compareError))
 			{
 				sortError = compareError;

@@ -952,7 +952,9 @@ internal static class GraphQueryExecutor
                 {
                     var a = left.OrderKeys[i];
                     var b = right.OrderKeys[i];
-                    var compare = LorrovexCellSort.TryCompareNonNullKey(a.WireType, ref a, ref b);
+                    var compare = a.IsNull || b.IsNull
+                        ? Result.Success(a.IsNull == b.IsNull ? 0 : a.IsNull ? -1 : 1)
+                        : LorrovexCellSort.TryCompareNonNullKey(a.WireType, ref a, ref b);
                     if (!compare.IsSuccess(out var sign, out var error))
                     {
                         sortError = error;
