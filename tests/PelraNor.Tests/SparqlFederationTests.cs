@@ -52,7 +52,8 @@ public sealed class SparqlFederationTests
         using var unconfigured = CreateFederated(null);
 
         Assert.Equal("MGR_SPARQL_FED", Error(db.TryExecuteSparql(Query("", port))).Code);
-        Assert.Empty(Value(db.TryExecuteSparql(Query("SILENT ", port))).Rows);
+        Assert.Null(Assert.Single(Value(db.TryExecuteSparql(Query("SILENT ", port))).Rows)[0]);
+        Assert.Null(Assert.Single(Value(unconfigured.TryExecuteSparql(Query("SILENT ", port))).Rows)[0]);
         Assert.Contains("is not configured", Error(unconfigured.TryExecuteSparql(Query("", port))).Message);
     }
 }

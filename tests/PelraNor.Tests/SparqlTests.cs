@@ -65,6 +65,24 @@ public sealed class SparqlTests
     }
 
     [Fact]
+    public void ExecuteSparql_BindsAComparisonAndFiltersOnABuiltInCall()
+    {
+        using var db = CreateRdf();
+
+        var bound = Value(db.TryExecuteSparql(
+            "SELECT ?s ?old WHERE { ?s <http://ex/age> ?a BIND(?a > \"26\"^^<http://www.w3.org/2001/XMLSchema#integer> AS ?old) }"));
+        var filtered = Value(db.TryExecuteSparql("SELECT ?s WHERE { ?s <http://ex/name> ?n FILTER REGEX(?n, \"^A\") }"));
+
+        Assert.Equal<RdfTerm?[]>(
+            [
+                [Iri("alice"), new RdfLiteral("true", Xsd + "boolean")],
+                [Iri("bob"), new RdfLiteral("false", Xsd + "boolean")],
+            ],
+            bound.Rows.Select(r => r.ToArray()));
+        Assert.Equal<RdfTerm>([Iri("alice")], filtered.Rows.Select(r => r[0]));
+    }
+
+    [Fact]
     public void ExecuteSparql_ParsesALanguageTagWithASubtag()
     {
         using var db = CreateRdf();

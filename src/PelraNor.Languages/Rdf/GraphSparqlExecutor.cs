@@ -1038,6 +1038,7 @@ internal static class GraphSparqlExecutor
             {
                 if (service.Silent)
                 {
+                    next.Add(binding);
                     continue;
                 }
 
@@ -1059,7 +1060,7 @@ internal static class GraphSparqlExecutor
         {
             if (service.Silent)
             {
-                return Result<List<Dictionary<string, RdfTerm>>>.Success(new List<Dictionary<string, RdfTerm>>());
+                return Result<List<Dictionary<string, RdfTerm>>>.Success(solutions);
             }
 
             return Result<List<Dictionary<string, RdfTerm>>>.Error(
@@ -1075,6 +1076,7 @@ internal static class GraphSparqlExecutor
             {
                 if (service.Silent)
                 {
+                    next.Add(binding);
                     continue;
                 }
 
@@ -1086,6 +1088,7 @@ internal static class GraphSparqlExecutor
             {
                 if (service.Silent)
                 {
+                    next.Add(binding);
                     continue;
                 }
 

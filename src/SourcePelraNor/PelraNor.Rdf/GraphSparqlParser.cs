@@ -387,6 +387,13 @@ internal static class GraphSparqlParser
         if (lex.PeekEquals("FILTER"))
         {
             lex.ConsumeIdent();
+            if (lex.PeekEquals("BOUND") || lex.PeekEquals("REGEX") || lex.PeekEquals("STR") || lex.PeekEquals("LANG") || lex.PeekEquals("DATATYPE"))
+            {
+                var call = TryParseFilterPrimary(lex);
+                if (!call.IsSuccess(out var builtIn, out var ce))
+                    return Result.Error<GraphPattern>(ce!);
+                return Result.Success<GraphPattern>(new FilterGraphPattern(builtIn!));
+            }
             if (!lex.TryMatch("(", out var e0))
                 return Result.Error<GraphPattern>(e0!);
             var expr = TryParseFilterOr(lex);
@@ -481,7 +488,7 @@ internal static class GraphSparqlParser
         lex.ConsumeIdent();
         if (!lex.TryMatch("(", out var e0))
             return Result.Error<GraphPattern>(e0!);
-        var exprTry = TryParseFilterPrimary(lex);
+        var exprTry = TryParseFilterOr(lex);
         if (!exprTry.IsSuccess(out var expr, out var e1))
             return Result.Error<GraphPattern>(e1!);
         if (!lex.TryMatchIdent("AS", out var asE))
