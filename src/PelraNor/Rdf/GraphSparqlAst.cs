@@ -6,7 +6,7 @@ namespace PelraNor.Rdf;
 /// SPARQL query AST — pure, no runtime dependencies.
 ///
 /// Covers SELECT (with aggregates, GROUP BY, ORDER BY, OFFSET/LIMIT),
-/// ASK and CONSTRUCT queries over a triple basket. Named-graph access
+/// ASK and CONSTRUCT queries over a triple store. Named-graph access
 /// is expressed on the *dataset* (FROM / FROM NAMED) as well as by
 /// GRAPH patterns inside the pattern body.
 /// </summary>
@@ -126,12 +126,11 @@ internal static class GraphSparqlAst
 
     /// <summary>
     /// SERVICE &lt;iri&gt; { ... } — federation. Distinct from GRAPH:
-    /// GRAPH scopes to a *named graph* (a mounted, summoned basket);
+    /// GRAPH scopes to a *named graph* of the store;
     /// SERVICE delegates to a *remote SPARQL endpoint* shaped exactly
-    /// like a basket — host of the very namespaced controls Lorrovex
-    /// addresses (kafka.topic,kafka.consumerGroup).
+    /// like a store.
     ///
-    /// <see cref="LocalServiceEndpoint"/> names the basket's own endpoint;
+    /// <see cref="LocalServiceEndpoint"/> names the store's own endpoint;
     /// a SERVICE block against it is just GRAPH. SILENT mirrors SPARQL.
     /// </summary>
     internal sealed record ServiceGraphPattern(
@@ -229,7 +228,7 @@ internal static class GraphSparqlAst
 
     /// <summary>
     /// Boolean expression carried by FILTER. Operand types are minimal
-    /// (variables, IRIs, literals) — the basket stores only those three,
+    /// (variables, IRIs, literals) — the store holds only those three,
     /// so no general arithmetic surface earns its weight here yet.
     /// </summary>
     internal abstract record FilterExpression;

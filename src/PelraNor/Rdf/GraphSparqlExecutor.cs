@@ -1025,7 +1025,7 @@ internal static class GraphSparqlExecutor
         List<Dictionary<string, RdfTerm>> solutions,
         EvalContext ctx)
     {
-        if (!string.Equals(service.EndpointIri, "urn:lorrovex:local", StringComparison.Ordinal))
+        if (!string.Equals(service.EndpointIri, GraphSparqlAst.LocalServiceEndpoint, StringComparison.Ordinal))
         {
             return TryApplyRemoteService(service, solutions, ctx.ServiceClient);
         }
