@@ -129,7 +129,7 @@ internal static class GraphIndexAdvisor
             // If specific label filter, skip others
             if (query.LabelFilter is not null && !string.Equals(query.LabelFilter, labelSchema.LabelName, StringComparison.Ordinal)) continue;
 
-            if (!TryAllPropertiesExist(propertyNames, labelSchema)) continue;
+            if (!AllPropertiesExist(propertyNames, labelSchema)) continue;
 
             Result<ImmutableArray<ushort>> ordinalsResult = TryResolvePropertyOrdinals(
                 propertyNames,
@@ -298,7 +298,7 @@ internal static class GraphIndexAdvisor
     /// <summary>
     /// Checks whether all properties exist as wire fields in the label schema.
     /// </summary>
-    private static bool TryAllPropertiesExist(ImmutableArray<string> propertyNames, GraphLabelPropertySchema labelSchema)
+    private static bool AllPropertiesExist(ImmutableArray<string> propertyNames, GraphLabelPropertySchema labelSchema)
     {
         foreach (string propertyName in propertyNames)
         {

@@ -14,7 +14,7 @@ internal static class GraphSparqlParser
 {
     internal static Result<Query> TryParse(string sparql)
     {
-        ArgumentNullException.ThrowIfNull(sparql, nameof(sparql));
+        ArgumentNullException.ThrowIfNull(sparql);
 
         var lex = new Lexer(sparql);
         if (lex.PeekEquals("SELECT")) return TryParseSelect(lex);
@@ -42,8 +42,8 @@ internal static class GraphSparqlParser
         if (!dataset.IsSuccess(out var ds, out var dse))
             return Result.Error<Query>(dse!);
 
-        if (!lex.TryMatchIdent("WHERE", out var workE))
-            return Result.Error<Query>(workE!);
+        if (!lex.TryMatchIdent("WHERE", out var whereE))
+            return Result.Error<Query>(whereE!);
 
         var where = TryParsePatternGroup(lex);
         if (!where.IsSuccess(out var pat, out var pe))
@@ -227,8 +227,8 @@ internal static class GraphSparqlParser
         if (!dataset.IsSuccess(out var ds, out var dse))
             return Result.Error<Query>(dse!);
 
-        if (!lex.TryMatchIdent("WHERE", out var workE))
-            return Result.Error<Query>(workE!);
+        if (!lex.TryMatchIdent("WHERE", out var whereE))
+            return Result.Error<Query>(whereE!);
 
         var where = TryParsePatternGroup(lex);
         if (!where.IsSuccess(out var pat, out var pe))
@@ -309,7 +309,7 @@ internal static class GraphSparqlParser
     private static Result<ImmutableArray<OrderKey>> TryParseOrderKeys(Lexer lex)
     {
         var builder = ImmutableArray.CreateBuilder<OrderKey>();
-        while (TryStartOrderKey(lex))
+        while (StartsOrderKey(lex))
         {
             var key = ParseOrderKey(lex);
             if (!key.IsSuccess(out var orderKey, out var e))
@@ -319,7 +319,7 @@ internal static class GraphSparqlParser
         return Result.Success(builder.ToImmutable());
     }
 
-    private static bool TryStartOrderKey(Lexer lex)
+    private static bool StartsOrderKey(Lexer lex)
     {
         return lex.IsVariable || lex.PeekEquals("ASC") || lex.PeekEquals("DESC");
     }
@@ -629,8 +629,8 @@ internal static class GraphSparqlParser
 
     private static Result<FilterExpression> TryParseFilterCompare(Lexer lex)
     {
-        var natural = TryParseFilterPrimary(lex);
-        if (!natural.IsSuccess(out var left, out var e0))
+        var leftExpr = TryParseFilterPrimary(lex);
+        if (!leftExpr.IsSuccess(out var left, out var e0))
             return Result.Error<FilterExpression>(e0!);
 
         string? op = null;
@@ -901,7 +901,7 @@ internal static class GraphSparqlParser
 
     private static Result<Term> TryParseLiteral(Lexer lex)
     {
-        if (!lex.TryReadString(out var lex0, out var e))
+        if (!lex.TryReadString(out var lexical, out var e))
             return Result.Error<Term>(e!);
         string? datatype = null;
         string? language = null;
@@ -919,7 +919,7 @@ internal static class GraphSparqlParser
             if (!lex.TryReadIri(out datatype, out var e3))
                 return Result.Error<Term>(e3!);
         }
-        return Result.Success<Term>(new Literal(lex0!, datatype, language));
+        return Result.Success<Term>(new Literal(lexical!, datatype, language));
     }
 
     private sealed class Lexer
