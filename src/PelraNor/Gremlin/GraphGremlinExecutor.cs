@@ -281,9 +281,9 @@ internal static class GraphGremlinExecutor
 		}
 
 		ImmutableArray<GraphVertexId>.Builder builder = ImmutableArray.CreateBuilder<GraphVertexId>(pairs.Count);
-		foreach ((GraphVertexId Id, _) in pairs)
+		foreach ((GraphVertexId id, _) in pairs)
 		{
-			builder.Add(Id);
+			builder.Add(id);
 		}
 
 		return Result.Success(builder.ToImmutable());
@@ -299,11 +299,11 @@ internal static class GraphGremlinExecutor
 		string? labelName = labelFilter;
 		if (labelName is null)
 		{
-			for (int id2 = 0; id2 < engine.Labels.Count; id2++)
+			for (int labelId = 0; labelId < engine.Labels.Count; labelId++)
 			{
-				if (engine.VertexHasLabel(id.Value, (uint)id2))
+				if (engine.VertexHasLabel(id.Value, (uint)labelId))
 				{
-					labelName = engine.Labels[id2];
+					labelName = engine.Labels[labelId];
 					break;
 				}
 			}

@@ -101,7 +101,7 @@ internal static class GraphGremlinParser
                 else if (lex.PeekEquals("count"))
                 {
                     var countResult = TerminalOps.TryParseCountStep(lex, count, valuesProp, groupProp);
-                    if (!countResult.IsSuccess(out var countVal, out var e2))
+                    if (!countResult.IsSuccess(out _, out var e2))
                     {
                         return Result.Error<GraphGremlinAst.Query>(e2!);
                     }

@@ -36,8 +36,7 @@ internal static class GraphCypherPlanner
             if (query.Start.Variable is null)
                 return Result.Error<GraphPhysicalPlan>(GraphErrors.Cypher(
                     "WHERE must reference the MATCH start variable in this Cypher subset."));
-            ImmutableArray<GraphCypherAst.WherePredicate> where = query.Where;
-            foreach (GraphCypherAst.WherePredicate pred in where)
+            foreach (GraphCypherAst.WherePredicate pred in query.Where)
             {
                 if (!string.Equals(pred.Variable, query.Start.Variable, StringComparison.Ordinal))
                     return Result.Error<GraphPhysicalPlan>(GraphErrors.Cypher(
@@ -294,7 +293,7 @@ internal static class GraphCypherPlanner
         for (int i = 0; i < catalog.Labels.Length; i++)
         {
             if (string.Equals(catalog.Labels[i], labelName, StringComparison.Ordinal))
-                return Result.Success(((uint?) (uint) i, labelName));
+                return Result.Success(((uint?)i, labelName));
         }
 
         return Result.Error<(uint?, string?)>(GraphErrors.Cypher($"Unknown label '{labelName}'."));
@@ -310,7 +309,7 @@ internal static class GraphCypherPlanner
         for (int i = 0; i < catalog.EdgeTypes.Length; i++)
         {
             if (string.Equals(catalog.EdgeTypes[i], edgeType, StringComparison.Ordinal))
-                return Result.Success(((uint?) (uint) i, edgeType));
+                return Result.Success(((uint?)i, edgeType));
         }
 
         return Result.Error<(uint?, string?)>(GraphErrors.Cypher(

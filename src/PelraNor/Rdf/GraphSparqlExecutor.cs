@@ -425,7 +425,7 @@ internal static class GraphSparqlExecutor
                 }
 
                 return Result<RdfTerm>.Success(
-                    best ?? (RdfTerm)new RdfLiteral(string.Empty, "http://www.w3.org/2001/XMLSchema#string"));
+                    best ?? new RdfLiteral(string.Empty, "http://www.w3.org/2001/XMLSchema#string"));
             }
 
             case GraphSparqlAst.AggregateKind.GroupConcat:
