@@ -83,13 +83,31 @@ public sealed class SparqlTests
     }
 
     [Fact]
+    public void ExecuteSparql_FiltersTheWholeGroupAndOrdersUnboundFirst()
+    {
+        using var db = CreateRdf();
+
+        var filtered = Value(db.TryExecuteSparql(
+            "SELECT ?s WHERE { FILTER(?a > \"26\"^^<http://www.w3.org/2001/XMLSchema#integer>) ?s <http://ex/age> ?a }"));
+        var ordered = Value(db.TryExecuteSparql(
+            "SELECT ?s WHERE { ?s <http://ex/name> ?n OPTIONAL { ?s <http://ex/age> ?a } } ORDER BY ?a"));
+
+        Assert.Equal<RdfTerm>([Iri("alice")], filtered.Rows.Select(r => r[0]));
+        Assert.Equal<RdfTerm>([Iri("erin"), Iri("bob"), Iri("alice")], ordered.Rows.Select(r => r[0]));
+    }
+
+    [Fact]
     public void ExecuteSparql_ParsesALanguageTagWithASubtag()
     {
         using var db = CreateRdf();
 
+        Assert.True(db.TryAddQuad(new RdfQuad(Iri("dave"), Iri("name"), new RdfLiteral("Dave \"D\""))).IsSuccess());
+
         var result = Value(db.TryExecuteSparql("SELECT ?s WHERE { ?s <http://ex/name> \"Dave\"@en-GB }"));
+        var escaped = Value(db.TryExecuteSparql("SELECT ?s WHERE { ?s <http://ex/name> \"Dave \\\"D\\\"\" }"));
 
         Assert.Empty(result.Rows);
+        Assert.Equal<RdfTerm>([Iri("dave")], escaped.Rows.Select(r => r[0]));
     }
 
     [Fact]
@@ -107,8 +125,10 @@ public sealed class SparqlTests
         using var db = CreateRdf();
 
         var result = Value(db.TryConstructSparql("CONSTRUCT { ?b <http://ex/knownBy> ?a } WHERE { ?a <http://ex/knows> ?b }"));
+        var tagged = Value(db.TryConstructSparql("CONSTRUCT { ?s <http://ex/tag> _:t } WHERE { ?s <http://ex/age> ?a }"));
 
         Assert.Equal(new RdfQuad(Iri("bob"), Iri("knownBy"), Iri("alice")), Assert.Single(result.Triples));
+        Assert.Equal(2, tagged.Triples.Select(t => t.Object).Distinct().Count());
     }
 
     [Fact]
@@ -118,6 +138,7 @@ public sealed class SparqlTests
 
         Assert.Equal("MGR_SPARQL", Error(db.TryExecuteSparql("SELECT WHERE { }")).Code);
         Assert.Equal("MGR_SPARQL", Error(db.TryExecuteSparql("ASK { ?s ?p ?o }")).Code);
+        Assert.Equal("MGR_SPARQL", Error(db.TryExecuteSparql("SELECT ?s WHERE { ?s <http://ex/name> ?n FILTER REGEX(?n, \"^(?=A)\") }")).Code);
         Assert.Equal("MGR_SPARQL", Error(db.TryAskSparql("SELECT ?s WHERE { ?s ?p ?o }")).Code);
         Assert.Equal("MGR_SPARQL", Error(db.TryConstructSparql("CONSTRUCT { ?s ?p ?o } WHERE { ?s ?p")).Code);
     }

@@ -119,7 +119,7 @@ internal static class GraphSparqlExecutor
             produced++;
             foreach (var pattern in query.Template)
             {
-                if (!TryGroundTemplateTriple(pattern, binding, out var quad))
+                if (!TryGroundTemplateTriple(pattern, binding, produced, out var quad))
                 {
                     continue;
                 }
@@ -280,12 +280,12 @@ internal static class GraphSparqlExecutor
 
             if (!leftHas)
             {
-                return key.Ascending ? 1 : -1;
+                return key.Ascending ? -1 : 1;
             }
 
             if (!rightHas)
             {
-                return key.Ascending ? -1 : 1;
+                return key.Ascending ? 1 : -1;
             }
 
             var compare = CompareTermsForOrder(leftTerm!, rightTerm!);
@@ -520,10 +520,11 @@ internal static class GraphSparqlExecutor
     private static bool TryGroundTemplateTriple(
         GraphSparqlAst.TriplePattern pattern,
         Dictionary<string, RdfTerm> binding,
+        int solution,
         out RdfQuad? quad)
     {
         quad = null;
-        if (!TryGroundTerm(pattern.Subject, binding, out var subject) || subject is null)
+        if (!TryGroundTerm(pattern.Subject, binding, solution, out var subject) || subject is null)
         {
             return false;
         }
@@ -538,7 +539,7 @@ internal static class GraphSparqlExecutor
             return false;
         }
 
-        if (!TryGroundTerm(pattern.Object, binding, out var obj) || obj is null)
+        if (!TryGroundTerm(pattern.Object, binding, solution, out var obj) || obj is null)
         {
             return false;
         }
@@ -550,6 +551,7 @@ internal static class GraphSparqlExecutor
     private static bool TryGroundTerm(
         GraphSparqlAst.Term pattern,
         Dictionary<string, RdfTerm> binding,
+        int solution,
         out RdfTerm? term)
     {
         term = null;
@@ -561,7 +563,7 @@ internal static class GraphSparqlExecutor
                 term = new RdfIri(iriRef.AbsoluteIri);
                 return true;
             case GraphSparqlAst.Blank blank:
-                term = new RdfBlankNode(blank.Label);
+                term = new RdfBlankNode($"{blank.Label}_{solution}");
                 return true;
             case GraphSparqlAst.Literal literal:
                 term = new RdfLiteral(literal.Lexical, literal.DatatypeIri, literal.Language);
@@ -605,7 +607,7 @@ internal static class GraphSparqlExecutor
         EvalContext ctx)
     {
         var solutions = new List<Dictionary<string, RdfTerm>>(1) { new(StringComparer.Ordinal) };
-        foreach (var pattern in patterns)
+        foreach (var pattern in patterns.OrderBy(p => p is GraphSparqlAst.FilterGraphPattern))
         {
             var next = TryApplyGraphPattern(pattern, solutions, ctx);
             if (!next.IsSuccess(out var evaluated, out var error))
@@ -1116,7 +1118,7 @@ internal static class GraphSparqlExecutor
         EvalContext ctx)
     {
         var solutions = new List<Dictionary<string, RdfTerm>> { new(seed, StringComparer.Ordinal) };
-        foreach (var pattern in patterns)
+        foreach (var pattern in patterns.OrderBy(p => p is GraphSparqlAst.FilterGraphPattern))
         {
             var next = TryApplyGraphPattern(pattern, solutions, ctx);
             if (!next.IsSuccess(out var evaluated, out var error))
@@ -1222,7 +1224,7 @@ internal static class GraphSparqlExecutor
                 {
                     return Result<bool>.Success(Regex.IsMatch(source, regex.Pattern, regexOptions));
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
                 {
                     return Result<bool>.Error(GraphErrors.Sparql($"Invalid REGEX: {ex.Message}"));
                 }

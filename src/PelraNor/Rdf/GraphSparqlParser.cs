@@ -1103,7 +1103,12 @@ internal static class GraphSparqlParser
             var quote = _text[_i++];
             var sb = new StringBuilder();
             while (_i < _text.Length && _text[_i] != quote)
-                sb.Append(_text[_i++]);
+            {
+                var c = _text[_i++];
+                if (c == '\\' && _i < _text.Length && "tnrbf\"'\\".Contains(_text[_i]))
+                    c = _text[_i++] switch { 't' => '\t', 'n' => '\n', 'r' => '\r', 'b' => '\b', 'f' => '\f', var escaped => escaped };
+                sb.Append(c);
+            }
             if (_i >= _text.Length)
             {
                 error = GraphErrors.Sparql("Unterminated string literal.");
