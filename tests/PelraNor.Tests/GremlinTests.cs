@@ -60,7 +60,9 @@ public sealed class GremlinTests
     [InlineData("g.V().count()")]
     [InlineData("g.V().has('nope', 1)")]
     [InlineData("g.V().has('age', 'old')")]
-    public void ExecuteGremlin_RejectsMissingOrUnknownHasSteps(string gremlin)
+    [InlineData("g.V().hasLabel('Person').hasLabel('City').has('name','Oslo')")]
+    [InlineData("g.V().has('name','Ann').limit(1).limit(2)")]
+    public void ExecuteGremlin_RejectsMissingUnknownOrRepeatedSteps(string gremlin)
     {
         using var db = CreateGraph();
 

@@ -69,6 +69,11 @@ internal static class GraphGremlinParser
                 if (lex.PeekEquals("hasLabel"))
                 {
                     lex.ConsumeIdent();
+                    if (label is not null)
+                    {
+                        return Result.Error<GraphGremlinAst.Query>(
+                            GraphErrors.Gremlin("hasLabel() may appear at most once."));
+                    }
                     var labelResult = TryParseParenString(lex);
                     if (!labelResult.IsSuccess(out label, out var e2))
                     {
@@ -131,6 +136,11 @@ internal static class GraphGremlinParser
                     if (!limitResult.IsSuccess(out var lim, out var e2))
                     {
                         return Result.Error<GraphGremlinAst.Query>(e2!);
+                    }
+                    if (limit is not null)
+                    {
+                        return Result.Error<GraphGremlinAst.Query>(
+                            GraphErrors.Gremlin("limit() may appear at most once."));
                     }
                     limit = lim;
                 }
