@@ -76,6 +76,7 @@ public sealed class CypherTests
     [InlineData("MATCH (p:Person) WHERE p.age = 'x' RETURN p")]
     [InlineData("MATCH (p:Person) WHERE p.height = 3 RETURN p")]
     [InlineData("MATCH (p:Person) RETURN")]
+    [InlineData("MATCH (a:Person)-[:KNOWS*1..4294967298]->(b:Person) RETURN b.name")]
     public void ExecuteCypher_RejectsUnknownNamesAndMismatchedLiterals(string cypher)
     {
         using var db = CreateGraph();

@@ -625,14 +625,14 @@ internal static class GraphCypherParser
                     return Result.Error<Hop>(rte!);
             }
 
-            int min = 1;
-            int max = 1;
+            long min = 1;
+            long max = 1;
             if (lex.Peek == "*")
             {
                 lex.Consume();
                 if (!lex.TryReadInteger(out var a, out var ae))
                     return Result.Error<Hop>(ae!);
-                min = (int)a;
+                min = a;
                 max = min;
                 if (lex.Peek == ".")
                 {
@@ -641,7 +641,7 @@ internal static class GraphCypherParser
                         return Result.Error<Hop>(d2!);
                     if (!lex.TryReadInteger(out var b, out var be))
                         return Result.Error<Hop>(be!);
-                    max = (int)b;
+                    max = b;
                 }
 
                 if (min < 1 || max < min || max > 5)
@@ -663,7 +663,7 @@ internal static class GraphCypherParser
             if (!endResult.IsSuccess(out var end, out var ne))
                 return Result.Error<Hop>(ne!);
 
-            return Result.Success(new Hop(relType, min, max, end!));
+            return Result.Success(new Hop(relType, (int)min, (int)max, end!));
         }
     }
 }
