@@ -607,7 +607,7 @@ internal static class GraphSparqlExecutor
         EvalContext ctx)
     {
         var solutions = new List<Dictionary<string, RdfTerm>>(1) { new(StringComparer.Ordinal) };
-        foreach (var pattern in patterns.OrderBy(p => p is GraphSparqlAst.FilterGraphPattern))
+        foreach (var pattern in patterns)
         {
             var next = TryApplyGraphPattern(pattern, solutions, ctx);
             if (!next.IsSuccess(out var evaluated, out var error))
@@ -1118,7 +1118,7 @@ internal static class GraphSparqlExecutor
         EvalContext ctx)
     {
         var solutions = new List<Dictionary<string, RdfTerm>> { new(seed, StringComparer.Ordinal) };
-        foreach (var pattern in patterns.OrderBy(p => p is GraphSparqlAst.FilterGraphPattern))
+        foreach (var pattern in patterns)
         {
             var next = TryApplyGraphPattern(pattern, solutions, ctx);
             if (!next.IsSuccess(out var evaluated, out var error))

@@ -358,7 +358,7 @@ internal static class GraphSparqlParser
             return Result.Error<ImmutableArray<GraphPattern>>(e1!);
         if (list.Count == 0)
             return Result.Error<ImmutableArray<GraphPattern>>(GraphErrors.Sparql("Group requires at least one graph pattern."));
-        return Result.Success(list.ToImmutable());
+        return Result.Success(list.OrderBy(p => p is FilterGraphPattern).ToImmutableArray());
     }
 
     private static Result<ImmutableArray<TriplePattern>> TryParseTripleGroup(Lexer lex)
